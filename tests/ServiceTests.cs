@@ -16,6 +16,7 @@ namespace WiFiAPService.Tests
         static readonly string Root = FindRoot(AppContext.BaseDirectory);
         static readonly string Stubs = Path.Combine(Root, "stubs");
         static readonly string ServiceExe = Path.Combine(Root, "src/bin/Debug/net48/WiFiAPService.exe");
+        static readonly string PowerEventsExe = Path.Combine(Stubs, "PowerEvents/bin/Debug/net48/PowerEvents.exe");
 
         readonly string dir = Directory.CreateTempSubdirectory("wifiap-test").FullName;
         bool netshOnPath = true;
@@ -146,6 +147,30 @@ namespace WiFiAPService.Tests
 
             Assert.Equal("STOPPED controls=0x41 win32exit=1 specificexit=1066", reports.Last());
             Assert.Contains(Log(), e => e.Contains("EntryType: 4") && e.Contains("Failed to stop network.\n\nBad exit code from netsh.exe."));
+        }
+
+        [Fact]
+        public void ResumeFromSleepRestartsTheHostedNetwork()
+        {
+            using (Process host = Start("mono", PowerEventsExe + " " + ServiceExe))
+            {
+                WaitFor(() => Log().Any(e => e.Contains("Network started successfully.")));
+                Netsh("wlan stop hostednetwork");
+                host.StandardInput.WriteLine("ResumeSuspend");
+                string output = "";
+                while (!output.Contains("OnPowerEvent(ResumeSuspend): True"))
+                {
+                    output += host.StandardOutput.ReadLine() + "\n";
+                }
+                Assert.Contains("Status : Started", Netsh("wlan show hostednetwork"));
+                host.StandardInput.Write("Suspend\nstop\n");
+                output += host.StandardOutput.ReadToEnd();
+
+                Assert.Contains("OnPowerEvent(Suspend): True", output);
+                Assert.Equal(new[] { "START_PENDING", "RUNNING", "START_PENDING", "RUNNING", "STOP_PENDING", "STOPPED" },
+                    Reports(output).Select(r => r.Split(' ')[0]));
+                Assert.Contains(Log(), e => e.EndsWith("Woke from sleep.  Restarting network.\0"));
+            }
         }
     }
 }
