@@ -157,11 +157,13 @@ namespace WiFiAPService.Tests
                 WaitFor(() => Log().Any(e => e.Contains("Network started successfully.")));
                 Netsh("wlan stop hostednetwork");
                 host.StandardInput.WriteLine("ResumeSuspend");
-                string output = "";
-                while (!output.Contains("OnPowerEvent(ResumeSuspend): True"))
+                string output = "", line;
+                do
                 {
-                    output += host.StandardOutput.ReadLine() + "\n";
-                }
+                    line = host.StandardOutput.ReadLine();
+                    output += line + "\n";
+                } while (line != null && !line.StartsWith("OnPowerEvent("));
+                Assert.Contains("OnPowerEvent(ResumeSuspend): True", output);
                 Assert.Contains("Status : Started", Netsh("wlan show hostednetwork"));
                 host.StandardInput.Write("Suspend\nstop\n");
                 output += host.StandardOutput.ReadToEnd();
