@@ -18,8 +18,8 @@ namespace WiFiAPService
         string lastError = null;
 
         /// <summary>
-        /// One status record is reused for every report, so fields set on a failure path (exit
-        /// codes) stay set for later reports unless they are reassigned.
+        /// One status record is reused for every report; StartService and StopService clear the exit
+        /// codes that a failure set before they report again.
         /// </summary>
         private ServiceControl.ServiceStatus status = new ServiceControl.ServiceStatus();
         //** Basic Service Implementation of OnStart() and OnStop() **//
@@ -51,7 +51,7 @@ namespace WiFiAPService
             // Set the final status.
             status.dwWaitHint = 5000;
             // These fields are fixed once here; StartService and StopService change only the
-            // current state and, on failure, the exit codes.
+            // current state and the exit codes.
             status.dwServiceType = ServiceControl.ServiceType.SERVICE_WIN32_OWN_PROCESS;
             status.dwCheckPoint = 0;
             // Built from the capability flags just set above; with only CanStop and
@@ -63,8 +63,8 @@ namespace WiFiAPService
                 (CanPauseAndContinue ? (uint)ServiceControl.ServiceControlAccept.SERVICE_ACCEPT_PAUSE_CONTINUE : 0) |
                 (CanHandleSessionChangeEvent ? (uint)ServiceControl.ServiceControlAccept.SERVICE_ACCEPT_SESSIONCHANGE : 0) |
                 (CanHandlePowerEvent ? (uint)ServiceControl.ServiceControlAccept.SERVICE_ACCEPT_POWEREVENT : 0);
-            // Zero exit codes mean no error; the failure paths overwrite them with the netsh exit
-            // code.
+            // Zero exit codes mean no error; the failure paths overwrite them with
+            // ERROR_SERVICE_SPECIFIC_ERROR and the netsh exit code.
             status.dwServiceSpecificExitCode = 0;
             status.dwWin32ExitCode = 0;
         }
@@ -92,6 +92,8 @@ namespace WiFiAPService
             else
             {
                 log.WriteEntry("Failed to start network.\n\n" + lastError, EventLogEntryType.Error);
+                // Thrown so that the base class reports the service stopped, not running.
+                throw new InvalidOperationException(lastError);
             }
             return;
         }
@@ -148,6 +150,8 @@ namespace WiFiAPService
             try
             {
                 status.dwCurrentState = ServiceControl.ServiceState.SERVICE_START_PENDING;
+                status.dwWin32ExitCode = 0;
+                status.dwServiceSpecificExitCode = 0;
                 if (!sc.UpdateServiceStatus(ServiceHandle, ref status))
                 {
                     log.WriteEntry(sc.LastError, EventLogEntryType.Error);
@@ -168,10 +172,10 @@ namespace WiFiAPService
                     // A failed start is reported as stopped, not left as start pending, so the
                     // service manager does not wait on the hint.
                     status.dwCurrentState = ServiceControl.ServiceState.SERVICE_STOPPED;
-                    status.dwServiceSpecificExitCode =
+                    status.dwWin32ExitCode =
                         ServiceControl.ServiceSpecificExitCode.ERROR_SERVICE_SPECIFIC_ERROR;
-                    // The netsh exit code is passed through as the Win32 exit code of the service.
-                    status.dwWin32ExitCode = cmd.exitCode;
+                    // The netsh exit code is passed through as the service-specific exit code.
+                    status.dwServiceSpecificExitCode = cmd.exitCode;
                     if (!sc.UpdateServiceStatus(ServiceHandle, ref status))
                     {
                         log.WriteEntry(sc.LastError, EventLogEntryType.Error);
@@ -185,9 +189,9 @@ namespace WiFiAPService
                         "\nOutput:\n" + cmd.output;
 
                     status.dwCurrentState = ServiceControl.ServiceState.SERVICE_STOPPED;
-                    status.dwServiceSpecificExitCode =
+                    status.dwWin32ExitCode =
                         ServiceControl.ServiceSpecificExitCode.ERROR_SERVICE_SPECIFIC_ERROR;
-                    status.dwWin32ExitCode = cmd.exitCode;
+                    status.dwServiceSpecificExitCode = cmd.exitCode;
                     if (!sc.UpdateServiceStatus(ServiceHandle, ref status))
                     {
                         log.WriteEntry(sc.LastError, EventLogEntryType.Error);
@@ -219,6 +223,8 @@ namespace WiFiAPService
             {
                 log.WriteEntry("Service stopping...");
                 status.dwCurrentState = ServiceControl.ServiceState.SERVICE_STOP_PENDING;
+                status.dwWin32ExitCode = 0;
+                status.dwServiceSpecificExitCode = 0;
                 if (!sc.UpdateServiceStatus(ServiceHandle, ref status))
                 {
                     log.WriteEntry(sc.LastError, EventLogEntryType.Error);
@@ -231,9 +237,9 @@ namespace WiFiAPService
                         "Output:\n" + cmd.output +
                         "\nDetails:\n" + cmd.ex.ToString();
                     status.dwCurrentState = ServiceControl.ServiceState.SERVICE_STOPPED;
-                    status.dwServiceSpecificExitCode =
+                    status.dwWin32ExitCode =
                         ServiceControl.ServiceSpecificExitCode.ERROR_SERVICE_SPECIFIC_ERROR;
-                    status.dwWin32ExitCode = cmd.exitCode;
+                    status.dwServiceSpecificExitCode = cmd.exitCode;
                     if (!sc.UpdateServiceStatus(ServiceHandle, ref status))
                     {
                         log.WriteEntry(sc.LastError, EventLogEntryType.Error);
@@ -246,9 +252,9 @@ namespace WiFiAPService
                         "netsh.exe Exit code: " + cmd.exitCode+"\n" +
                         "Output:\n" + cmd.output;
                     status.dwCurrentState = ServiceControl.ServiceState.SERVICE_STOPPED;
-                    status.dwServiceSpecificExitCode =
+                    status.dwWin32ExitCode =
                         ServiceControl.ServiceSpecificExitCode.ERROR_SERVICE_SPECIFIC_ERROR;
-                    status.dwWin32ExitCode = cmd.exitCode;
+                    status.dwServiceSpecificExitCode = cmd.exitCode;
                     if (!sc.UpdateServiceStatus(ServiceHandle, ref status))
                     {
                         log.WriteEntry(sc.LastError, EventLogEntryType.Error);

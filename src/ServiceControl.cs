@@ -58,8 +58,8 @@ namespace WiFiAPService
             public ServiceType dwServiceType;
             public ServiceState dwCurrentState;
             public uint dwControlsAccepted;
-            public int dwWin32ExitCode;
-            public ServiceSpecificExitCode dwServiceSpecificExitCode;
+            public ServiceSpecificExitCode dwWin32ExitCode;
+            public int dwServiceSpecificExitCode;
             public uint dwCheckPoint;
             public uint dwWaitHint;
         }
