@@ -89,7 +89,8 @@ namespace WiFiAPService.Tests
 
         /// <summary>
         /// Starts the service under mono-service, waits until it has started, runs whileRunning,
-        /// then stops it with SIGTERM to the pid in its lock file
+        /// then stops it with SIGTERM to the pid in its lock file; a service whose start failed
+        /// must end by itself
         /// </summary>
         /// <returns>The status reports</returns>
         string[] RunService(Action whileRunning = null)
@@ -98,9 +99,12 @@ namespace WiFiAPService.Tests
             using (Process service = Start("mono-service", "--no-daemon -l:" + lockFile + " " + ServiceExe))
             {
                 var output = service.StandardOutput.ReadToEndAsync();
-                WaitFor(() => CatchesSigterm(service));
-                whileRunning?.Invoke();
-                Process.Start("kill", File.ReadAllText(lockFile).Trim()).WaitForExit();
+                WaitFor(() => service.HasExited || CatchesSigterm(service));
+                if (!service.HasExited)
+                {
+                    whileRunning?.Invoke();
+                    Process.Start("kill", File.ReadAllText(lockFile).Trim()).WaitForExit();
+                }
                 Assert.True(service.WaitForExit(60000));
                 return Reports(output.Result);
             }
@@ -125,7 +129,7 @@ namespace WiFiAPService.Tests
 
             string[] reports = RunService();
 
-            Assert.Equal("STOPPED controls=0x41 win32exit=1 specificexit=1066", reports[1]);
+            Assert.Equal(new[] { "START_PENDING controls=0x41 win32exit=0 specificexit=0", "STOPPED controls=0x41 win32exit=1066 specificexit=1" }, reports);
             Assert.Contains(Log(), e => e.Contains("EntryType: 1") && e.Contains("Failed to start network.\n\nBad exit code from netsh.")
                 && e.Contains("The hosted network couldn't be started."));
         }
@@ -145,7 +149,7 @@ namespace WiFiAPService.Tests
         {
             string[] reports = RunService(() => Netsh("wlan set hostednetwork mode=disallow"));
 
-            Assert.Equal("STOPPED controls=0x41 win32exit=1 specificexit=1066", reports.Last());
+            Assert.Equal("STOPPED controls=0x41 win32exit=1066 specificexit=1", reports.Last());
             Assert.Contains(Log(), e => e.Contains("EntryType: 4") && e.Contains("Failed to stop network.\n\nBad exit code from netsh.exe."));
         }
 

@@ -1,6 +1,7 @@
 // Stand-in for the Service Control Manager's power events, which mono-service does not deliver.
 // Usage: mono PowerEvents.exe <service assembly>
-// Starts the service as mono-service does, so that the service's own Main runs, and calls OnStart.
+// Starts the service as mono-service does, so that the service's own Main runs, and calls OnStart;
+// when OnStart throws, it prints the error and ends.
 // Then each line of standard input that names a PowerBroadcastStatus is delivered through
 // OnPowerEvent and its answer printed; "stop", or the end of input, calls OnStop and ends.
 using System;
@@ -23,7 +24,17 @@ namespace PowerEvents
         static void Run(ServiceBase[] services)
         {
             ServiceBase service = services[0];
-            Call(service, "OnStart", new object[] { new string[0] });
+            try
+            {
+                Call(service, "OnStart", new object[] { new string[0] });
+            }
+            catch (TargetInvocationException e)
+            {
+                // A failed start ends the service without OnStop, as with mono-service.
+                Console.WriteLine("OnStart failed: " + e.InnerException.Message);
+                Environment.ExitCode = 1;
+                return;
+            }
             string line;
             while ((line = Console.ReadLine()) != null && line.Trim() != "stop")
             {
